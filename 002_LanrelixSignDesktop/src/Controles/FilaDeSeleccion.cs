@@ -1,0 +1,22 @@
+using Avalonia;
+using Avalonia.Media;
+
+namespace Lanrelix.Sign.Desktop.Controles;
+
+/// <summary>
+/// Lo que se dibuja de una fila en la lista de certificados.
+/// </summary>
+public sealed record FilaDeSeleccion(
+    int Indice,
+    string Alias,
+    string Subtitulo,
+    bool TieneSubtitulo,
+    bool Vencido,
+    bool Elegido,
+    IBrush Fondo,
+    IBrush Borde,
+    IBrush FondoIcono,
+    IBrush ColorIcono,
+    IBrush FondoVisto,
+    IBrush BordeVisto,
+    Thickness GrosorVisto);
