@@ -35,13 +35,13 @@ namespace Lanrelix.Sign.Desktop
             InitializeComponent();
             _firma = Desktop.Platform.ServicioDeFirma.Nuevo();
 
-            FindControl<Button>("botonPdf").Click += async (_, _) => await ElegirPdfAsync();
-            FindControl<Button>("botonP12").Click += async (_, _) => await ElegirP12Async();
-            FindControl<Button>("botonFirmar").Click += async (_, _) => await FirmarAsync();
-            FindControl<Button>("botonAnterior").Click += async (_, _) => await CambiarPaginaAsync(-1);
-            FindControl<Button>("botonSiguiente").Click += async (_, _) => await CambiarPaginaAsync(1);
+            this.FindControl<Button>("botonPdf").Click += async (_, _) => await ElegirPdfAsync();
+            this.FindControl<Button>("botonP12").Click += async (_, _) => await ElegirP12Async();
+            this.FindControl<Button>("botonFirmar").Click += async (_, _) => await FirmarAsync();
+            this.FindControl<Button>("botonAnterior").Click += async (_, _) => await CambiarPaginaAsync(-1);
+            this.FindControl<Button>("botonSiguiente").Click += async (_, _) => await CambiarPaginaAsync(1);
 
-            FindControl<Image>("vistaPagina").PointerPressed += ColocarSello;
+            this.FindControl<Image>("vistaPagina").PointerPressed += ColocarSello;
         }
 
         private async Task ElegirPdfAsync()
@@ -74,7 +74,7 @@ namespace Lanrelix.Sign.Desktop
             // clamped to 0 instead of -1.
             _pagina = Math.Max(0, _totalPaginas - 1);
 
-            FindControl<TextBlock>("rotuloPdf").Text =
+            this.FindControl<TextBlock>("rotuloPdf").Text =
                 $"{info.Name} · {_solicitud.Documento.TamanoLegible} · {_totalPaginas} pág.";
 
             await PintarPaginaAsync();
@@ -102,11 +102,11 @@ namespace Lanrelix.Sign.Desktop
                 return;
             }
 
-            FindControl<TextBlock>("rotuloPagina").Text = $"página {_pagina + 1} de {_totalPaginas}";
+            this.FindControl<TextBlock>("rotuloPagina").Text = $"página {_pagina + 1} de {_totalPaginas}";
             // The marker belongs to the page that was showing before, so it is hidden whenever
             // another page is drawn. The stored position keeps its own page number and is not
             // cleared here.
-            FindControl<Border>("marcaSello").IsVisible = false;
+            this.FindControl<Border>("marcaSello").IsVisible = false;
 
             var png = await _renderizador.RenderPageAsync(ruta, _pagina, 1200);
 
@@ -120,7 +120,7 @@ namespace Lanrelix.Sign.Desktop
             // The stream is disposed at the end of the method, after the Bitmap constructor has
             // read it.
             using var flujo = new MemoryStream(png);
-            FindControl<Image>("vistaPagina").Source = new Avalonia.Media.Imaging.Bitmap(flujo);
+            this.FindControl<Image>("vistaPagina").Source = new Avalonia.Media.Imaging.Bitmap(flujo);
         }
 
         private async Task ElegirP12Async()
@@ -145,7 +145,7 @@ namespace Lanrelix.Sign.Desktop
                 NombreArchivo = Path.GetFileName(ruta),
                 RutaArchivo = ruta
             };
-            FindControl<TextBlock>("rotuloP12").Text = Path.GetFileName(ruta);
+            this.FindControl<TextBlock>("rotuloP12").Text = Path.GetFileName(ruta);
             Revisar();
         }
 
@@ -155,7 +155,7 @@ namespace Lanrelix.Sign.Desktop
         /// </summary>
         private void ColocarSello(object? remitente, PointerPressedEventArgs e)
         {
-            var vista = FindControl<Image>("vistaPagina");
+            var vista = this.FindControl<Image>("vistaPagina");
 
             if (vista.Source is null)
             {
@@ -188,9 +188,9 @@ namespace Lanrelix.Sign.Desktop
             }
 
             _solicitud.Posicion = new FirmaPosicion { X = x, Y = y, Pagina = _pagina + 1 };
-            FindControl<TextBlock>("rotuloPosicion").Text = $"({x:0.00} · {y:0.00}) en la página {_pagina + 1}";
+            this.FindControl<TextBlock>("rotuloPosicion").Text = $"({x:0.00} · {y:0.00}) en la página {_pagina + 1}";
 
-            var marca = FindControl<Border>("marcaSello");
+            var marca = this.FindControl<Border>("marcaSello");
             marca.IsVisible = true;
             // The marker is left/top aligned inside the same Panel as the image, so its margin is
             // the image offset plus the click point. Half the marker size is subtracted so that
@@ -203,15 +203,15 @@ namespace Lanrelix.Sign.Desktop
 
         private void Revisar()
         {
-            FindControl<Button>("botonFirmar").IsEnabled =
+            this.FindControl<Button>("botonFirmar").IsEnabled =
                 !string.IsNullOrWhiteSpace(_solicitud.Documento.Ruta)
                 && _solicitud.Certificado is not null;
         }
 
         private async Task FirmarAsync()
         {
-            var resultado = FindControl<SelectableTextBlock>("rotuloResultado");
-            var boton = FindControl<Button>("botonFirmar");
+            var resultado = this.FindControl<SelectableTextBlock>("rotuloResultado");
+            var boton = this.FindControl<Button>("botonFirmar");
 
             // The button stays disabled while the sign and verify calls are awaited, so repeated
             // clicks cannot start a second signing at the same time.
@@ -219,7 +219,7 @@ namespace Lanrelix.Sign.Desktop
             resultado.Text = "Firmando…";
 
             // An empty password box is passed on as an empty string rather than null.
-            var clave = FindControl<TextBox>("cajaClave").Text ?? string.Empty;
+            var clave = this.FindControl<TextBox>("cajaClave").Text ?? string.Empty;
 
             var firmado = await _firma.FirmarAsync(_solicitud, clave);
 

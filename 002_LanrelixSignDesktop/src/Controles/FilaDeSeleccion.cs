@@ -9,14 +9,14 @@ namespace Lanrelix.Sign.Desktop.Controles;
 public sealed record FilaDeSeleccion(
     int Indice,
     string Alias,
-    string Subtitulo,
-    bool TieneSubtitulo,
+    string Detalle,
+    bool TieneDetalle,
     bool Vencido,
-    bool Elegido,
+    bool Seleccionado,
     IBrush Fondo,
     IBrush Borde,
     IBrush FondoIcono,
     IBrush ColorIcono,
-    IBrush FondoVisto,
-    IBrush BordeVisto,
-    Thickness GrosorVisto);
+    IBrush FondoCheck,
+    IBrush BordeCheck,
+    Thickness GrosorCheck);

@@ -6,14 +6,14 @@ namespace Lanrelix.Sign.Desktop.Pantallas;
 // puede hacer con ella.
 public sealed record FilaDeCertificado(
     string Alias,
-    string Subtitulo,
-    bool TieneSubtitulo,
+    string Archivo,
+    bool ConArchivo,
     bool Vencido,
     bool Reordenando,
-    bool NoReordenando,
+    bool PuedesGestionar,
     bool PuedeSubir,
     bool PuedeBajar,
-    ICommand Editar,
-    ICommand Borrar,
-    ICommand Subir,
-    ICommand Bajar);
+    ICommand AlRenombrar,
+    ICommand AlBorrar,
+    ICommand AlSubir,
+    ICommand AlBajar);

@@ -97,18 +97,18 @@ public partial class MisCertificados : UserControl
     private FilaDeCertificado Fila(Certificado c, int posicion, int cuantos)
     {
         return new FilaDeCertificado(
-            alias: c.Alias,
-            archivo: c.NombreArchivo,
-            conArchivo: !string.IsNullOrWhiteSpace(c.NombreArchivo),
-            vencido: c.FechaExpiracion.HasValue && c.FechaExpiracion.Value < DateTime.Now,
-            reordenando: _reordenando,
-            puedesGestionar: !_reordenando,
-            puedesSubir: posicion > 0,
-            puedesBajar: posicion < cuantos - 1,
-            alRenombrar: new Accion(async () => await EditarAliasAsync(c)),
-            alBorrar: new Accion(async () => await BorrarAsync(c)),
-            alSubir: new Accion(async () => await MoverAsync(posicion, posicion - 1)),
-            alBajar: new Accion(async () => await MoverAsync(posicion, posicion + 1)));
+            Alias: c.Alias,
+            Archivo: c.NombreArchivo,
+            ConArchivo: !string.IsNullOrWhiteSpace(c.NombreArchivo),
+            Vencido: c.FechaExpiracion.HasValue && c.FechaExpiracion.Value < DateTime.Now,
+            Reordenando: _reordenando,
+            PuedesGestionar: !_reordenando,
+            PuedeSubir: posicion > 0,
+            PuedeBajar: posicion < cuantos - 1,
+            AlRenombrar: new Accion(async () => await EditarAliasAsync(c)),
+            AlBorrar: new Accion(async () => await BorrarAsync(c)),
+            AlSubir: new Accion(async () => await MoverAsync(posicion, posicion - 1)),
+            AlBajar: new Accion(async () => await MoverAsync(posicion, posicion + 1)));
     }
 
     private async Task AgregarAsync()
