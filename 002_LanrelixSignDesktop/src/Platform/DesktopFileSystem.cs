@@ -49,7 +49,8 @@ public sealed class DesktopFileSystem : IFileSystem
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support")
             // «AppData/Roaming» es estable entre versiones.
-            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+                Environment.SpecialFolderOption.Create);
         var ruta = Path.Combine(nucleo, Producto);
         Directory.CreateDirectory(ruta);
         return ruta;

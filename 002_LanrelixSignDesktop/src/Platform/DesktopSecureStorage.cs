@@ -63,7 +63,7 @@ internal static class AlmacenDeWindows
 
 /// <summary>
 /// Almacén seguro de escritorio: el llavero en macOS y DPAPI en Windows.
-/// En otros sistemas no hay almacén.
+/// En Linux, el sustituto en ficheros de stubs/Almacen; en otros sistemas no hay almacén.
 /// </summary>
 public sealed class DesktopSecureStorage : ISecureStorage
 {
@@ -93,7 +93,13 @@ public sealed class DesktopSecureStorage : ISecureStorage
             return Task.FromResult<string?>(AlmacenDeWindows.Leer(_carpeta, key));
         }
 
-        // Platforms other than macOS and Windows throw rather than keeping secrets in plain files.
+        if (OperatingSystem.IsLinux())
+        {
+            return Task.FromResult(AlmacenDeArchivos.Leer(_carpeta, key));
+        }
+
+        // Platforms other than macOS, Windows and Linux throw rather than keeping secrets in plain
+        // files.
         throw SinAlmacen();
     }
 
@@ -106,6 +112,10 @@ public sealed class DesktopSecureStorage : ISecureStorage
         else if (OperatingSystem.IsWindows())
         {
             AlmacenDeWindows.Escribir(_carpeta, key, value);
+        }
+        else if (OperatingSystem.IsLinux())
+        {
+            AlmacenDeArchivos.Escribir(_carpeta, key, value);
         }
         else
         {
@@ -125,6 +135,11 @@ public sealed class DesktopSecureStorage : ISecureStorage
         if (OperatingSystem.IsWindows())
         {
             return AlmacenDeWindows.Borrar(_carpeta, key);
+        }
+
+        if (OperatingSystem.IsLinux())
+        {
+            return AlmacenDeArchivos.Borrar(_carpeta, key);
         }
 
         throw SinAlmacen();
