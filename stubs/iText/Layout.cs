@@ -150,7 +150,7 @@ namespace iText.Layout.Element
 
     public class Cell
     {
-        internal readonly NativoPdf.PdfPCell Nativa = new() { BorderWidth = 0.5f };
+        internal readonly NativoPdf.PdfPCell Nativa = new();
 
         public Cell Add(Image imagen)
         {
