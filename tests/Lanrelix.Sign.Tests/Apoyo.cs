@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Avalonia;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Lanrelix.Sign.Core.Platform;
 using Lanrelix.Sign.Desktop;
@@ -32,7 +33,9 @@ internal static class Apoyo
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>()
             .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            // El diálogo de archivos de Avalonia, el mismo que abre el programa en Linux sin portal.
+            .UseManagedSystemDialogs();
 
     /// <summary>Una carpeta de usuario nueva: sin certificados guardados y sin nada firmado.</summary>
     public static string CasaNueva()

@@ -1,4 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs;
+using Avalonia.Dialogs.Internal;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Lanrelix.Sign.Core.Models;
@@ -183,6 +188,49 @@ public class PantallasTests
         bajarLaPrimera.Command!.Execute(null);
 
         await Apoyo.Hasta(() => GestorDeCertificados.Nuevo().GetAllAsync().Result[0].Alias == "Segunda");
+    });
+
+    /// <summary>Elige el fichero en el diálogo de archivos que abrió la ventana, como lo haría el usuario.</summary>
+    private static async Task ElegirEnElDialogoAsync(Window ventana, string ruta)
+    {
+        await Apoyo.Hasta(() => ventana.OwnedWindows.Count == 1);
+        var dialogo = (ManagedFileChooserViewModel)ventana.OwnedWindows[0].GetVisualDescendants().OfType<ManagedFileChooser>().First().DataContext!;
+        dialogo.Navigate(Path.GetDirectoryName(ruta)!);
+        ManagedFileChooserItemViewModel? fichero = null;
+        await Apoyo.Hasta(() => (fichero = dialogo.Items.FirstOrDefault(i => i.Path == ruta)) is not null);
+        dialogo.SelectSingleFile(fichero!);
+    }
+
+    [Fact]
+    public Task La_ventana_minima_pone_el_sello_donde_se_pulsa_y_firma_con_el_p12_elegido() => Apoyo.EnPantalla(async () =>
+    {
+        var ventana = new VentanaDeFirma();
+        ventana.Show();
+        Pulsar(ventana, "botonPdf");
+        await ElegirEnElDialogoAsync(ventana, Apoyo.Pdf(paginas: 2));
+        await Apoyo.Hasta(() => Texto(ventana, "rotuloPagina") == "página 2 de 2");
+        Pulsar(ventana, "botonAnterior");
+        await Apoyo.Hasta(() => Texto(ventana, "rotuloPagina") == "página 1 de 2" && ventana.FindControl<Image>("vistaPagina")!.Source is not null);
+
+        var vista = ventana.FindControl<Image>("vistaPagina")!;
+        ventana.MouseDown(vista.TranslatePoint(vista.Bounds.Center - vista.Bounds.Position, ventana)!.Value, MouseButton.Left);
+        Assert.Equal("(0.50 · 0.50) en la página 1", Texto(ventana, "rotuloPosicion"));
+        Assert.True(ventana.FindControl<Border>("marcaSello")!.IsVisible);
+
+        Pulsar(ventana, "botonP12");
+        await ElegirEnElDialogoAsync(ventana, Apoyo.P12EnDisco());
+        await Apoyo.Hasta(() => Texto(ventana, "rotuloP12") == "firma.p12");
+        var resultado = ventana.FindControl<SelectableTextBlock>("rotuloResultado")!;
+        ventana.FindControl<TextBox>("cajaClave")!.Text = "otra";
+        Pulsar(ventana, "botonFirmar");
+        await Apoyo.Hasta(() => resultado.Text == "❌ Clave incorrecta. Verifica la clave de tu certificado.");
+
+        ventana.FindControl<TextBox>("cajaClave")!.Text = Apoyo.Clave;
+        Pulsar(ventana, "botonFirmar");
+        await Apoyo.Hasta(() => resultado.Text!.StartsWith("✅ documento-signed.pdf"));
+        Assert.Contains(Path.Combine(_casa, "Desktop", "documento-signed.pdf"), resultado.Text);
+        Assert.Contains("documento: Documento válido", resultado.Text);
+        Assert.Contains("firmantes (1):", resultado.Text);
     });
 
     [Fact]
