@@ -74,10 +74,11 @@ public class VerificacionTests
     public async Task Validar_lee_el_certificado_con_su_clave()
     {
         var resultado = await new VerificationService().ValidarCertificadoAsync(
-            new Certificado { Contenido = Apoyo.P12() }, Apoyo.Clave);
+            new Certificado { Contenido = Apoyo.P12(nombres: "Ana María", apellidos: "López Andrade") }, Apoyo.Clave);
 
         Assert.True(resultado!.Valido);
         Assert.False(resultado.Expirado);
+        Assert.Equal(("Ana María", "López Andrade"), (resultado.Nombres, resultado.Apellidos));
         Assert.Equal("1712345678", resultado.CedulaRuc);
         Assert.Equal("MARÍA FERNANDA LÓPEZ", resultado.Emisor);
     }

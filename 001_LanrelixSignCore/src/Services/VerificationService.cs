@@ -191,8 +191,8 @@ public class VerificationService : IVerificationService
                 return new ResultadoValidacionCertificado
                 {
                     Valido = !expirado,
-                    Nombres = subject.GetValueOrDefault("GIVENNAME", subject.GetValueOrDefault("CN", "")),
-                    Apellidos = subject.GetValueOrDefault("SURNAME", ""),
+                    Nombres = subject.GetValueOrDefault("GIVENNAME", subject.GetValueOrDefault("G", subject.GetValueOrDefault("CN", ""))),
+                    Apellidos = subject.GetValueOrDefault("SURNAME", subject.GetValueOrDefault("SN", "")),
                     CedulaRuc = subject.GetValueOrDefault("SERIALNUMBER",
                         subject.GetValueOrDefault("2.5.4.5", certificado.Cedula)),
                     Emisor = issuer.GetValueOrDefault("CN", issuer.GetValueOrDefault("O", "Desconocido")),
