@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Lanrelix.Sign.Core.Models;
 using Lanrelix.Sign.Core.Services;
 using Xunit;
@@ -41,13 +43,18 @@ public class FirmaTests
         var servicio = Servicio();
         var p12 = Apoyo.P12();
         var primera = await servicio.FirmarAsync(Solicitud(Apoyo.Pdf(), p12), Apoyo.Clave);
-        var segunda = await servicio.FirmarAsync(Solicitud(primera.DocumentoFirmado!.Ruta!, p12), Apoyo.Clave);
+        byte[] pagina;
+        using (var lector = new iTextSharp.text.pdf.PdfReader(primera.DocumentoFirmado!.Ruta)) pagina = lector.GetPageContent(1);
+        var segunda = await servicio.FirmarAsync(Solicitud(primera.DocumentoFirmado.Ruta!, p12), Apoyo.Clave);
 
         Assert.True(segunda.Exito, segunda.Mensaje);
         var verificacion = await new VerificationService().VerificarDocumentoAsync(segunda.DocumentoFirmado!);
         Assert.True(verificacion.DocumentoValido);
         Assert.Equal(2, verificacion.Firmantes.Count);
         Assert.All(verificacion.Firmantes, f => Assert.True(f.FirmaValida));
+        // La segunda firma no toca el contenido de la página que cubre la primera.
+        using var firmado = new iTextSharp.text.pdf.PdfReader(segunda.DocumentoFirmado!.Ruta);
+        Assert.Equal(pagina, firmado.GetPageContent(1));
     }
 
     [Fact]
@@ -59,11 +66,19 @@ public class FirmaTests
         var clave = await servicio.FirmarAsync(Solicitud(pdf, Apoyo.P12()), "otra");
         var sinP12 = await servicio.FirmarAsync(Solicitud(pdf, null), Apoyo.Clave);
         var sinPdf = await servicio.FirmarAsync(Solicitud(pdf + ".no", Apoyo.P12()), Apoyo.Clave);
+        // Una clave EC con más iteraciones de las que admite el cargador de la plataforma: BouncyCastle la
+        // abre, pero no la convierte.
+        using var ec = ECDsa.Create();
+        using var conEc = new CertificateRequest("CN=EC", ec, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddYears(1));
+        var p12Ec = conEc.ExportPkcs12(new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 600_001), Apoyo.Clave);
+        var deEc = await servicio.FirmarAsync(Solicitud(pdf, p12Ec), Apoyo.Clave);
 
         Assert.Equal("Clave incorrecta. Verifica la clave de tu certificado.", clave.Mensaje);
         Assert.Equal("El certificado seleccionado no tiene un archivo .p12 válido.", sinP12.Mensaje);
         Assert.Equal("No se encontró el documento a firmar.", sinPdf.Mensaje);
-        Assert.All(new[] { clave, sinP12, sinPdf }, r => Assert.False(r.Exito));
+        Assert.Equal("No se pudo firmar el documento: Tipo de clave del certificado no soportado en este dispositivo.", deEc.Mensaje);
+        Assert.All(new[] { clave, sinP12, sinPdf, deEc }, r => Assert.False(r.Exito));
         Assert.Empty(Directory.GetFiles(_salida));
     }
 

@@ -72,6 +72,10 @@ public class SignatureService : ISignatureService
         {
             return Fallo("Clave incorrecta. Verifica la clave de tu certificado.");
         }
+        catch (Exception e)
+        {
+            return Fallo("No se pudo firmar el documento: " + e.Message);
+        }
 
         X509Certificate2 firmante = cert.Firmante;
 
@@ -202,22 +206,33 @@ public class SignatureService : ISignatureService
                 // Apariencia visible del campo (layer2).
                 using (var canvasKids = new Canvas(layer2, pdfDocTmp))
                     DibujarContenido(canvasKids);
-                // Además se dibuja el mismo contenido sobre la página, en el área del sello.
-                var pageTarget = pdfDocTmp.GetPage(pagina);
-                using (var canvasMarca = new Canvas(new PdfCanvas(pageTarget.NewContentStreamAfter(), pageTarget.GetResources(), pdfDocTmp), rect))
-                    DibujarContenido(canvasMarca);
+                // En la firma inicial se dibuja además el mismo contenido sobre la página, en el área del
+                // sello; en la incremental la página no se toca, para no alterar las firmas previas.
+                if (!append)
+                {
+                    var pageTarget = pdfDocTmp.GetPage(pagina);
+                    using (var canvasMarca = new Canvas(new PdfCanvas(pageTarget.NewContentStreamAfter(), pageTarget.GetResources(), pdfDocTmp), rect))
+                        DibujarContenido(canvasMarca);
+                }
                 using var detached = new DotNetSignature(firmante);
                 firmadorIntento.SignDetached(detached, chain, null, null, null, 0, PdfSigner.CryptoStandard.CADES);
+            }
+            // Un intento fallido no deja un PDF a medias: se borra, o se repone el original si se firmaba sobre él.
+            void Deshacer()
+            {
+                if (string.Equals(dest, documento.Ruta, StringComparison.OrdinalIgnoreCase)) File.WriteAllBytes(dest, pdfBytes);
+                else File.Delete(dest);
             }
             if (yaFirmado)
             {
                 try { Intentar(append: true); }
-                catch (Exception e) { return Fallo("No se pudo agregar la firma sin invalidar las firmas anteriores del documento. " + e.Message); }
+                catch (Exception e) { Deshacer(); return Fallo("No se pudo agregar la firma sin invalidar las firmas anteriores del documento. " + e.Message); }
             }
             else
             {
                 // Firma inicial (sin firmas previas).
-                Intentar(append: false);
+                try { Intentar(append: false); }
+                catch { Deshacer(); throw; }
             }
             return new ResultadoFirma
             {
