@@ -174,7 +174,8 @@ internal static class Sonda
             return 2;
         }
 
-        int salida = 0;
+        // Stays 8, a failure, unless the Opened handler gets to set it.
+        int salida = 8;
 
         Avalonia.AppBuilder.Configure<App>()
             .UsePlatformDetect()
@@ -244,7 +245,7 @@ internal static class Sonda
 
         // This runs only after the classic lifetime returns, that is once the window has been
         // closed, so salida already holds what the Opened handler set. If the handler never
-        // reached that point it stays 0.
+        // reached that point it stays 8.
         return salida;
     }
 
@@ -326,14 +327,12 @@ internal static class Sonda
         Console.WriteLine($"disponible     : v{pase.VersionDisponible} · {pase.PesoDisponible / 1024.0 / 1024.0:0.#} MB");
 
         var reloj = System.Diagnostics.Stopwatch.StartNew();
-        int ultimo = -1;
+        int ultimo = -10;
         bool ok = await pase.DescargarAsync(p =>
         {
             // Progress is printed once per ten-percent band: p / 10 is compared with the band of
-            // the last printed value. Starting at -1 makes the first callback print, because -1 /
-            // 10 is 0 in integer division but so is 5 / 10; a first report of 0..9 is therefore
-            // skipped, and 10 is the first to print. Reports of 10, 13 and 20 print 10 and 20
-            // only.
+            // the last printed value. Starting at -10, band -1, makes the first callback print,
+            // a first report of 0..9 included. Reports of 10, 13 and 20 print 10 and 20 only.
             if (p / 10 != ultimo / 10) { ultimo = p; Console.Write($" {p}%"); }
         });
         reloj.Stop();

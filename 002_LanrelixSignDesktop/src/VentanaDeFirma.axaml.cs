@@ -29,6 +29,7 @@ namespace Lanrelix.Sign.Desktop
         private readonly SolicitudFirma _solicitud = new();
         private int _pagina;
         private int _totalPaginas;
+        private bool _firmando;
 
         public VentanaDeFirma()
         {
@@ -68,6 +69,9 @@ namespace Lanrelix.Sign.Desktop
                 Ruta = ruta,
                 Tamano = info.Length
             };
+            // El sello colocado en el documento anterior no vale para este: vuelve al centro.
+            _solicitud.Posicion = new FirmaPosicion();
+            this.FindControl<TextBlock>("rotuloPosicion").Text = "centro (0,50 · 0,50)";
 
             _totalPaginas = _renderizador.GetPageCount(ruta);
             // The first preview is the last page. An empty or unreadable document (0 pages) is
@@ -120,7 +124,10 @@ namespace Lanrelix.Sign.Desktop
             // The stream is disposed at the end of the method, after the Bitmap constructor has
             // read it.
             using var flujo = new MemoryStream(png);
-            this.FindControl<Image>("vistaPagina").Source = new Avalonia.Media.Imaging.Bitmap(flujo);
+            var vista = this.FindControl<Image>("vistaPagina");
+            var anterior = vista.Source as Avalonia.Media.Imaging.Bitmap;
+            vista.Source = new Avalonia.Media.Imaging.Bitmap(flujo);
+            anterior?.Dispose();
         }
 
         private async Task ElegirP12Async()
@@ -203,9 +210,11 @@ namespace Lanrelix.Sign.Desktop
 
         private void Revisar()
         {
+            // While a signing is under way the button stays disabled, even if a PDF or .p12 is picked.
             this.FindControl<Button>("botonFirmar").IsEnabled =
                 !string.IsNullOrWhiteSpace(_solicitud.Documento.Ruta)
-                && _solicitud.Certificado is not null;
+                && _solicitud.Certificado is not null
+                && !_firmando;
         }
 
         private async Task FirmarAsync()
@@ -216,6 +225,7 @@ namespace Lanrelix.Sign.Desktop
             // The button stays disabled while the sign and verify calls are awaited, so repeated
             // clicks cannot start a second signing at the same time.
             boton.IsEnabled = false;
+            _firmando = true;
             resultado.Text = "Firmando…";
 
             // An empty password box is passed on as an empty string rather than null.
@@ -228,6 +238,7 @@ namespace Lanrelix.Sign.Desktop
             if (!firmado.Exito || firmado.DocumentoFirmado is null)
             {
                 resultado.Text = "❌ " + firmado.Mensaje;
+                _firmando = false;
                 boton.IsEnabled = true;
                 return;
             }
@@ -244,6 +255,7 @@ namespace Lanrelix.Sign.Desktop
                 $"   firma íntegra: {verificacion.IntegridadFirma} · sin alterar: {verificacion.IntegridadDocumento}\n" +
                 $"   firmantes ({verificacion.Firmantes.Count}):\n{firmantes}";
 
+            _firmando = false;
             boton.IsEnabled = true;
         }
     }

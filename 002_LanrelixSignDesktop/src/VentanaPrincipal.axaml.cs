@@ -49,9 +49,10 @@ public partial class VentanaPrincipal : Window
 
         _firmar.PidioVerificar += async (_, ruta) =>
         {
-            // The verification screen opens before the document is loaded, so its usual reset runs
-            // first and does not erase the document shown next.
-            Abrir("navVerificar", _verificar);
+            // The verification screen is reset here, before the document is loaded, and not by
+            // Abrir, whose reset can run after its first await and erase the document shown next.
+            Abrir("navVerificar", _verificar, reiniciar: false);
+            _verificar.Reiniciar();
             await _verificar.MostrarAsync(ruta);
             // The back option is offered only on this route; opening verification from the menu
             // resets the screen instead.

@@ -78,14 +78,20 @@ public class PantallasTests
     {
         await GuardarAsync("Mi firma");
         var (ventana, firmar) = await AbrirAsync<Firmar>(v => v.AbrirFirmar());
-        await AlPaso3Async(ventana, firmar);
+        await ventana.FirmarAhora(Apoyo.Pdf(paginas: 2));
+        ventana.PulsarParaProbar(firmar.FindControl<Border>("anterior")!);
+        await Apoyo.Hasta(() => Texto(firmar, "rotuloPagina") == "Página 1 de 2");
+        Pulsar(firmar, "estampar");
+        await Apoyo.Hasta(() => firmar.FindControl<StackPanel>("paso3")!.IsVisible);
+        Assert.Equal("Sello en la página 1 · listo para firmar", Texto(firmar, "dondeElSello"));
 
         firmar.FindControl<CampoDeClave>("clave")!.Clave = Apoyo.Clave;
         Pulsar(firmar, "firmar");
         await Apoyo.Hasta(() => firmar.FindControl<StackPanel>("resultado")!.IsVisible);
 
         Assert.Equal("Tu firma digital se estampó correctamente en documento-signed.pdf.", Texto(firmar, "detalleResultado"));
-        Assert.True(File.Exists(Path.Combine(_casa, "Desktop", "documento-signed.pdf")));
+        using (var firmado = new iTextSharp.text.pdf.PdfReader(Path.Combine(_casa, "Desktop", "documento-signed.pdf")))
+            Assert.NotNull(firmado.GetPageN(1).GetAsArray(iTextSharp.text.pdf.PdfName.Annots));
         ventana.PulsarParaProbar(firmar.FindControl<Border>("verificarFirmado")!);
         await Apoyo.Hasta(() => ventana.PantallaActual() is Verificar v && v.FindControl<Border>("volver")!.IsVisible);
         Assert.Equal("Firma válida", Texto(ventana.PantallaActual()!, "tituloEstado"));
@@ -132,6 +138,13 @@ public class PantallasTests
 
         await ventana.VerificarAhora(Apoyo.Pdf());
         Assert.Equal("Firma no válida", Texto(verificar, "tituloEstado"));
+
+        // Bytes agregados tras la firma: la firma sigue íntegra, pero no cubre todo el documento.
+        File.AppendAllText(firmado.DocumentoFirmado.Ruta!, "% agregado\n");
+        await ventana.VerificarAhora(firmado.DocumentoFirmado.Ruta!);
+        Assert.Equal("Firma no válida", Texto(verificar, "tituloEstado"));
+        Assert.Contains(TextosVisibles(verificar), t => t.Text == "Íntegra");
+        Assert.Contains(TextosVisibles(verificar), t => t.Text == "Alterado");
     });
 
     [Fact]

@@ -209,6 +209,8 @@ public partial class Firmar : UserControl
         // Clamped so paging never goes past either end. The zero-page guard above keeps the upper
         // bound from becoming -1.
         _pagina = Math.Clamp(_pagina + salto, 0, _totalPaginas - 1);
+        // The stamp goes on the page being shown, even if it is not dragged again.
+        _solicitud.Posicion.Pagina = _pagina + 1;
         await PintarPaginaAsync();
     }
 
@@ -250,7 +252,9 @@ public partial class Firmar : UserControl
         var imagen = new Bitmap(flujo);
 
         var pdf = this.FindControl<Image>("paginaPdf")!;
+        var anterior = pdf.Source as Bitmap;
         pdf.Source = imagen;
+        anterior?.Dispose();
         pdf.Width = anchoAjustado * Zooms[_zoom];
         // Height comes from the decoded bitmap's own proportions, so the image is not stretched if
         // the renderer rounded its pixel size.

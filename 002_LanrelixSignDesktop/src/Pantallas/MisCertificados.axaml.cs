@@ -73,8 +73,6 @@ public partial class MisCertificados : UserControl
     {
         var todos = await _certificados.GetAllAsync();
         var lista = (ItemsControl)this.FindControl<ItemsControl>("lista")!;
-        // Each row gets its position and the total count so it can work out which arrows apply.
-        lista.ItemsSource = todos.Select((c, i) => Fila(c, i, todos.Count)).ToList();
 
         // Con lo que ya no vale reordenar, el modo de reordenado se cierra
         // solo.
@@ -85,6 +83,9 @@ public partial class MisCertificados : UserControl
             _reordenando = false;
             ((TextBlock)this.FindControl<TextBlock>("reordenar")!).Text = "Reordenar";
         }
+        // Each row gets its position and the total count so it can work out which arrows apply;
+        // the rows are built after the mode above is settled, since each copies it.
+        lista.ItemsSource = todos.Select((c, i) => Fila(c, i, todos.Count)).ToList();
         ((TextBlock)this.FindControl<TextBlock>("reordenar")!).IsVisible = todos.Count > 1;
         ((TextBlock)this.FindControl<TextBlock>("pistaDeOrden")!).IsVisible = _reordenando;
 

@@ -183,7 +183,10 @@ public partial class Verificar : UserControl
             // The stream is disposed when this block ends, right after the Bitmap is built from
             // it.
             using var stream = new MemoryStream(png);
-            this.FindControl<Image>("vistaPrevia")!.Source = new Bitmap(stream);
+            var vista = this.FindControl<Image>("vistaPrevia")!;
+            var anterior = vista.Source as Bitmap;
+            vista.Source = new Bitmap(stream);
+            anterior?.Dispose();
         }
 
         // With one page or none, the page bar stays hidden. With none, the counter would read
@@ -219,8 +222,8 @@ public partial class Verificar : UserControl
 
         var filas = new[]
         {
-            ("Integridad de la firma", valido ? "Íntegra" : "Comprometida", true, r.IntegridadFirma),
-            ("Integridad del documento", valido ? "Sin alteraciones" : "Alterado", true, r.IntegridadDocumento),
+            ("Integridad de la firma", r.IntegridadFirma ? "Íntegra" : "Comprometida", true, r.IntegridadFirma),
+            ("Integridad del documento", r.IntegridadDocumento ? "Sin alteraciones" : "Alterado", true, r.IntegridadDocumento),
             ("Certificado", valido ? "Válido" : "Por revisar", true, valido),
             ("Sellado de tiempo", firmante?.SelladoTiempo is { } t ? $"{t:dd MMM yyyy HH:mm}" : "—", false, true),
             ("Nombres", firmante?.Nombres ?? "—", false, true),

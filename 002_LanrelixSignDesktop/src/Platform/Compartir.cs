@@ -63,11 +63,11 @@ internal static class Compartir
             {
                 // The argument list passes the path unquoted and unsplit, so spaces in it are
                 // kept.
-                Process.Start("open", new[] { "-R", ruta });
+                Process.Start("open", new[] { "-R", ruta }).Dispose();
             }
             else if (OperatingSystem.IsWindows())
             {
-                Process.Start("explorer.exe", "/select,\"" + ruta + "\"");
+                Process.Start("explorer.exe", "/select,\"" + ruta + "\"").Dispose();
             }
             else
             {
@@ -76,7 +76,7 @@ internal static class Compartir
                 {
                     // On other systems only the containing folder is opened, without selecting the
                     // file.
-                    Process.Start(new ProcessStartInfo(carpeta) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(carpeta) { UseShellExecute = true })?.Dispose();
                 }
             }
         }
