@@ -51,11 +51,11 @@ internal static class Compartir
         }
 
         // Reached on Windows, Linux and when the macOS sheet fails.
-        AbrirLaCarpeta(ruta);
-        return Camino.AbrioLaCarpeta;
+        return AbrirLaCarpeta(ruta) ? Camino.AbrioLaCarpeta : Camino.NoAbrioLaCarpeta;
     }
 
-    private static void AbrirLaCarpeta(string ruta)
+    /// <summary>False si no se pudo lanzar lo que abre la carpeta.</summary>
+    private static bool AbrirLaCarpeta(string ruta)
     {
         try
         {
@@ -79,9 +79,11 @@ internal static class Compartir
                     Process.Start(new ProcessStartInfo(carpeta) { UseShellExecute = true })?.Dispose();
                 }
             }
+            return true;
         }
         catch
         {
+            return false;
         }
     }
 
@@ -170,6 +172,7 @@ internal static class Compartir
         SinFichero = 0,
         HojaDelSistema = 1,
         AbrioLaCarpeta = 2,
+        NoAbrioLaCarpeta = 3,
     }
 
     /// <summary>
