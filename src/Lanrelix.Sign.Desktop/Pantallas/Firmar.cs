@@ -49,7 +49,7 @@ public partial class Firmar : UserControl
         _certificados = certificados;
         _firma = firma;
         _renderizador = renderizador;
-        ConstruirInterfaz(null!, this);
+        ConstruirInterfaz(this);
 
         this.FindControl<Panel>("zonaSoltar")!.PointerPressed += async (_, _) => await ElegirAsync();
         this.FindControl<Border>("menosZoom")!.PointerPressed += async (_, _) => await CambiarZoomAsync(-1);

@@ -17,7 +17,7 @@ namespace Lanrelix.Sign.Desktop.Pantallas
 {
     public partial class Firmar : UserControl
     {
-        private static void ConstruirInterfaz(IServiceProvider servicios, Firmar raiz)
+        private static void ConstruirInterfaz(Firmar raiz)
         {
             var nombres = new NameScope();
 
