@@ -105,7 +105,7 @@ public partial class VentanaPrincipal : Window
         this.FindControl<Border>("pastillaAlDia")!.IsVisible = true;
     }
 
-    /// <summary>Limit2-1: enciende la pastilla "Actualización disponible" sin tocar la red.</summary>
+    /// <summary>Enciende la pastilla "Actualización disponible" sin tocar la red.</summary>
     public void EnsenarPastillaDePrueba()
     {
         this.FindControl<TextBlock>("pastillaTitulo")!.Text = "Actualización disponible";
@@ -113,7 +113,7 @@ public partial class VentanaPrincipal : Window
         this.FindControl<Border>("pastillaActualizar")!.IsVisible = true;
     }
 
-    /// <summary>Limit2-1: vuelve a la pantalla de inicio.</summary>
+    /// <summary>Vuelve a la pantalla de inicio.</summary>
     public void AbrirInicio() => Abrir("navInicio", _inicio);
 
     /// <summary>Devuelve la pantalla que está hospedada en el panel de contenido.</summary>
@@ -121,7 +121,7 @@ public partial class VentanaPrincipal : Window
         => this.FindControl<Panel>("contenido")!.Children.FirstOrDefault();
 
     /// <summary>
-    /// Limit2-1: dispara un clic sobre un control del árbol visual, el
+    /// Dispara un clic sobre un control del árbol visual, el
     /// equivalente a <c>window.click(node=...)</c> de la suite. Avalonia no
     /// trae esto en su API pública; se simula enviando el evento de puntero
     /// presionado, que es exactamente lo que recibe cualquier <see cref="Border"/>
@@ -144,17 +144,17 @@ public partial class VentanaPrincipal : Window
 
     public void AbrirCertificados() => Abrir("navCertificados", _misCertificados);
 
-    /// <summary>Limit2-2: reordena la grilla con atajos, sin pasar por el menú.</summary>
+    /// <summary>Reordena la grilla con atajos, sin pasar por el menú.</summary>
     public Task ReordenarAhora() => _misCertificados.ReordenarParaProbar();
 
     public void AbrirFirmar() => Abrir("navFirmar", _firmar);
 
-    /// <summary>Limit2-3: firma (o inspecciona) el documento en <paramref name="ruta"/>.</summary>
+    /// <summary>Firma (o inspecciona) el documento en <paramref name="ruta"/>.</summary>
     public Task FirmarAhora(string ruta) => _firmar.TomarDocumentoParaProbar(ruta);
 
     public void AbrirVerificar() => Abrir("navVerificar", _verificar);
 
-    /// <summary>Limit2-5: verifica el documento en <paramref name="ruta"/>.</summary>
+    /// <summary>Verifica el documento en <paramref name="ruta"/>.</summary>
     public Task VerificarAhora(string ruta) => _verificar.MostrarAsync(ruta);
 
     public void AbrirValidar() => Abrir("navValidar", _validar);
