@@ -43,9 +43,6 @@ internal static class Captura
         ICertificateService? agenda = null;
         if (conCertificados is not null)
         {
-            // The instance is discarded, so this line is kept only for what its constructor does;
-            // removing it could change how the store behaves.
-            new DesktopFileSystem();
             agenda = GestorDeCertificados.Nuevo();
             // (alias, emisor, expira) de los certificados de prueba.
             var prueba = new[] {

@@ -47,8 +47,7 @@ namespace Lanrelix.Sign.Desktop
 
         private async Task ElegirPdfAsync()
         {
-            var providerdeMierda = StorageProvider;
-            var resultado = await providerdeMierda.OpenFilePickerAsync(new FilePickerOpenOptions
+            var resultado = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Elige el PDF",
                 AllowMultiple = false,
@@ -132,8 +131,7 @@ namespace Lanrelix.Sign.Desktop
 
         private async Task ElegirP12Async()
         {
-            var providerdeMierda = StorageProvider;
-            var resultado = await providerdeMierda.OpenFilePickerAsync(new FilePickerOpenOptions
+            var resultado = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
                 Title = "Elige el certificado",
                 AllowMultiple = false,

@@ -27,9 +27,6 @@ public partial class VentanaPrincipal : Window
     {
         InitializeComponent();
 
-        var archivos = new DesktopFileSystem();
-        // The instance is not kept; only its construction with the file system is needed here.
-        _ = new DesktopSecureStorage(archivos);
         var verificador = new VerificationService();
         var renderer = new PdfRenderer();
 

@@ -104,7 +104,7 @@ public class CertificateService : ICertificateService
         {
             // A storage or base64 failure is swallowed, so the caller can get the entry back with
             // no content and no path.
-            var secure = await _secureStorage.GetAsync(P12Prefix + c.Id!).ConfigureAwait(false);
+            var secure = await _secureStorage.GetAsync(P12Prefix + c.Id).ConfigureAwait(false);
             if (!string.IsNullOrWhiteSpace(secure))
                 c.Contenido = Convert.FromBase64String(secure);
         }
@@ -192,7 +192,7 @@ public class CertificateService : ICertificateService
                     if (File.Exists(p12))
                     {
                         var bytes = await File.ReadAllBytesAsync(p12).ConfigureAwait(false);
-                        await _secureStorage.SetAsync(P12Prefix + c.Id!, Convert.ToBase64String(bytes)).ConfigureAwait(false);
+                        await _secureStorage.SetAsync(P12Prefix + c.Id, Convert.ToBase64String(bytes)).ConfigureAwait(false);
                     }
                 }
                 catch

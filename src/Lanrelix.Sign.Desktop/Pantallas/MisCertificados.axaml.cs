@@ -1,7 +1,3 @@
-/// <summary>
-/// Pantalla "Mis certificados". Lista los certificados guardados,
-/// permite añadir, renombrar, borrar y reordenar.
-/// </summary>
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -15,6 +11,10 @@ using Lanrelix.Sign.Desktop.Platform;
 
 namespace Lanrelix.Sign.Desktop.Pantallas;
 
+/// <summary>
+/// Pantalla "Mis certificados". Lista los certificados guardados,
+/// permite añadir, renombrar, borrar y reordenar.
+/// </summary>
 public partial class MisCertificados : UserControl
 {
     private readonly ICertificateService _certificados;
@@ -25,10 +25,10 @@ public partial class MisCertificados : UserControl
         _certificados = certificados;
         AvaloniaXamlLoader.Load(this);
 
-        ((Border)this.FindControl<Border>("botonAgregar")!).PointerPressed += async (_, _) => await AgregarAsync();
-        ((TextBlock)this.FindControl<TextBlock>("reordenar")!).PointerPressed += async (_, _) => await ConmutarOrdenAsync();
+        this.FindControl<Border>("botonAgregar")!.PointerPressed += async (_, _) => await AgregarAsync();
+        this.FindControl<TextBlock>("reordenar")!.PointerPressed += async (_, _) => await ConmutarOrdenAsync();
         // El ItemsControl de filas no hereda el DataContext de la raíz.
-        ((ItemsControl)this.FindControl<ItemsControl>("lista")!).DataContext = null;
+        this.FindControl<ItemsControl>("lista")!.DataContext = null;
     }
 
     public MisCertificados() : this(GestorDeCertificados.Nuevo())
@@ -43,7 +43,7 @@ public partial class MisCertificados : UserControl
         // Each row copies _reordenando when it is built, so toggling the mode has to rebuild every
         // row through RecargarAsync.
         _reordenando = !_reordenando;
-        ((TextBlock)this.FindControl<TextBlock>("reordenar")!).Text = _reordenando ? "Listo" : "Reordenar";
+        this.FindControl<TextBlock>("reordenar")!.Text = _reordenando ? "Listo" : "Reordenar";
         await RecargarAsync();
     }
 
@@ -72,7 +72,7 @@ public partial class MisCertificados : UserControl
     public async Task RecargarAsync()
     {
         var todos = await _certificados.GetAllAsync();
-        var lista = (ItemsControl)this.FindControl<ItemsControl>("lista")!;
+        var lista = this.FindControl<ItemsControl>("lista")!;
 
         // Con lo que ya no vale reordenar, el modo de reordenado se cierra
         // solo.
@@ -81,17 +81,17 @@ public partial class MisCertificados : UserControl
             // With zero or one certificate there is nothing to reorder, so the mode closes and the
             // button label goes back to "Reordenar".
             _reordenando = false;
-            ((TextBlock)this.FindControl<TextBlock>("reordenar")!).Text = "Reordenar";
+            this.FindControl<TextBlock>("reordenar")!.Text = "Reordenar";
         }
         // Each row gets its position and the total count so it can work out which arrows apply;
         // the rows are built after the mode above is settled, since each copies it.
         lista.ItemsSource = todos.Select((c, i) => Fila(c, i, todos.Count)).ToList();
-        ((TextBlock)this.FindControl<TextBlock>("reordenar")!).IsVisible = todos.Count > 1;
-        ((TextBlock)this.FindControl<TextBlock>("pistaDeOrden")!).IsVisible = _reordenando;
+        this.FindControl<TextBlock>("reordenar")!.IsVisible = todos.Count > 1;
+        this.FindControl<TextBlock>("pistaDeOrden")!.IsVisible = _reordenando;
 
         lista.IsVisible = todos.Count > 0;
-        ((TextBlock)this.FindControl<TextBlock>("vacio")!).IsVisible = todos.Count == 0;
-        ((TextBlock)this.FindControl<TextBlock>("resumen")!).Text =
+        this.FindControl<TextBlock>("vacio")!.IsVisible = todos.Count == 0;
+        this.FindControl<TextBlock>("resumen")!.Text =
             todos.Count == 1 ? "1 certificado guardado" : $"{todos.Count} certificados guardados";
     }
 

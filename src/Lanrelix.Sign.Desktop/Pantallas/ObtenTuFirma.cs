@@ -34,17 +34,14 @@ namespace Lanrelix.Sign.Desktop.Pantallas
 
             planes.ItemsSource = configuracion.Planes.Select(p =>
             {
-                var vigencia = p.VigenciaTexto;
                 var precio = "$" + p.PrecioTexto;
-                var impuesto = p.NotaImpuesto;
-                var badge = p.Badge;
                 // Badge visibility follows whether Badge has text, while the colours below follow
                 // p.Popular, so the two can disagree.
                 var popular = !string.IsNullOrWhiteSpace(p.Badge);
                 var borde = Recursos.Pincel(this, p.Popular ? "Texto" : "Borde");
                 var fondo = Recursos.Pincel(this, p.Popular ? "TinteLima" : "TinteAzul");
                 var texto = p.Popular ? Recursos.Pincel(this, "Texto") : Avalonia.Media.SolidColorBrush.Parse("#0093FE");
-                return new FilaDePlan(vigencia, precio, impuesto, badge, popular, borde, fondo, texto);
+                return new FilaDePlan(p.VigenciaTexto, precio, p.NotaImpuesto, p.Badge, popular, borde, fondo, texto);
             }).ToList();
 
             this.FindControl<TextBlock>("notaImpuestos").Text = configuracion.NotaImpuestos;

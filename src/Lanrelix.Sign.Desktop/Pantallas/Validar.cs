@@ -108,15 +108,15 @@ public partial class Validar : UserControl
         // uses the good tint; tono is ignored for plain rows.
         var filas = new (string dato, string valor, bool pill, bool tono)[]
         {
-            ("Estado", v.Valido ? "Válido" : "No válido", true, v.Valido)!,
-            ("Emisor", v.Emisor, false, true)!,
-            ("Nombres", v.Nombres, false, true)!,
-            ("Apellidos", v.Apellidos, false, true)!,
-            ("Cédula / RUC", v.CedulaRuc, false, true)!,
-            ("Fecha de emisión", $"{v.FechaEmision:dd MMM yyyy}", false, true)!,
-            ("Fecha de expiración", $"{v.FechaExpiracion:dd MMM yyyy}", false, true)!,
-            ("Expirado", v.ExpiradoTexto, true, !v.Expirado)!,
-            ("Revocado", v.RevocadoTexto, true, !v.Revocado)!,
+            ("Estado", v.Valido ? "Válido" : "No válido", true, v.Valido),
+            ("Emisor", v.Emisor, false, true),
+            ("Nombres", v.Nombres, false, true),
+            ("Apellidos", v.Apellidos, false, true),
+            ("Cédula / RUC", v.CedulaRuc, false, true),
+            ("Fecha de emisión", $"{v.FechaEmision:dd MMM yyyy}", false, true),
+            ("Fecha de expiración", $"{v.FechaExpiracion:dd MMM yyyy}", false, true),
+            ("Expirado", v.ExpiradoTexto, true, !v.Expirado),
+            ("Revocado", v.RevocadoTexto, true, !v.Revocado),
         };
         // The last row is flagged so it draws no bottom divider; with nine rows only index 8 has
         // none.
