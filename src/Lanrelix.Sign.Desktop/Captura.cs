@@ -33,15 +33,15 @@ internal static class Captura
         }
 
         // Dark mode is only read from the second position; "oscuro" anywhere else is ignored.
-        var taquigrafia = args.Length > 1 && args[1] == "oscuro";
+        var oscuro = args.Length > 1 && args[1] == "oscuro";
         // The first argument ending in ".p12" is taken; both seeded entries point at that same
         // file.
-        var conCertificados = args.FirstOrDefault(a => a.EndsWith(".p12"));
+        var p12 = args.FirstOrDefault(a => a.EndsWith(".p12"));
 
         // Los sembrados, para borrarlos al final.
         var sembrados = new List<string>();
         ICertificateService? agenda = null;
-        if (conCertificados is not null)
+        if (p12 is not null)
         {
             agenda = GestorDeCertificados.Nuevo();
             // (alias, emisor, expira) de los certificados de prueba.
@@ -53,7 +53,7 @@ internal static class Captura
             {
                 var guardado = agenda.AddAsync(new Lanrelix.Sign.Core.Models.Certificado {
                     Alias = m.Alias, Emisor = m.Emisor, FechaExpiracion = m.Expira,
-                    NombreArchivo = Path.GetFileName(conCertificados), RutaArchivo = conCertificados
+                    NombreArchivo = Path.GetFileName(p12), RutaArchivo = p12
                 }).GetAwaiter().GetResult();
                 // Ids are recorded one by one, so if the second add throws, the first is still
                 // deleted in the finally block.
@@ -67,7 +67,7 @@ internal static class Captura
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .SetupWithoutStarting();
         // «oscuro» fuerza la variante de tema de este proceso para las capturas.
-        if (taquigrafia && Application.Current is not null)
+        if (oscuro && Application.Current is not null)
             Application.Current.RequestedThemeVariant = ThemeVariant.Dark;
         // The try starts after seeding, so a failure during seeding skips the cleanup below.
         try

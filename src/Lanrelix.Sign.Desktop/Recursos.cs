@@ -30,8 +30,8 @@ internal static class Recursos
         // dark resources from the app.
         return elemento.TryFindResource(clave, tema, out var encontrado)
             ? encontrado
-            : Application.Current?.TryFindResource(clave, tema, out var de_app) == true
-                ? de_app
+            : Application.Current?.TryFindResource(clave, tema, out var deApp) == true
+                ? deApp
                 : null;
     }
 }

@@ -351,8 +351,8 @@ internal static class Sonda
             Console.WriteLine("aplicando y reiniciando…");
             // A non-null return is the reason applying failed. Null means the handover has
             // started.
-            string? no = pase.AplicarYReiniciar();
-            if (no != null) { Console.WriteLine("aplicar        : ⛔ " + no); return 7; }
+            string? error = pase.AplicarYReiniciar();
+            if (error != null) { Console.WriteLine("aplicar        : ⛔ " + error); return 7; }
             Console.WriteLine("aplicar        : el relevo está lanzado; la aplicación se reiniciará");
         }
 
@@ -468,8 +468,8 @@ internal static class Sonda
 
         // A null Text counts as "", so a label that goes from null to empty does not count as a
         // change.
-        string Rotulo(string by) =>
-            firmar.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == by).Text ?? "";
+        string Rotulo(string nombre) =>
+            firmar.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == nombre).Text ?? "";
 
         (string boton, string rotulo)[] cuatro =
         {

@@ -93,26 +93,26 @@ public class SignatureService : ISignatureService
             int pagina = Math.Max(1, solicitud.Posicion.Pagina);
             float pageW, pageH;
             bool yaFirmado;
-            using (var leCheck = new PdfDocument(new PdfReader(new MemoryStream(pdfBytes))))
+            using (var pdfOriginal = new PdfDocument(new PdfReader(new MemoryStream(pdfBytes))))
             {
-                int totalPags = leCheck.GetNumberOfPages();
+                int totalPags = pdfOriginal.GetNumberOfPages();
                 if (pagina > totalPags) pagina = totalPags;
-                var pageSize = leCheck.GetPage(pagina).GetPageSize();
+                var pageSize = pdfOriginal.GetPage(pagina).GetPageSize();
                 pageW = pageSize.GetWidth();
                 pageH = pageSize.GetHeight();
                 // Detecta firmas previas: en ese caso la nueva firma se agrega de forma incremental.
-                try { yaFirmado = new SignatureUtil(leCheck).GetSignatureNames().Count > 0; }
+                try { yaFirmado = new SignatureUtil(pdfOriginal).GetSignatureNames().Count > 0; }
                 catch { yaFirmado = false; }
             }
 
             // --- Posición del preview en pt PDF (esquina superior izquierda) ----------------
-            float previewLeftPreview = (float)Math.Clamp(solicitud.Posicion.X, 0, 1) * pageW;
-            float previewTopPreview = (float)Math.Clamp(solicitud.Posicion.Y, 0, 1) * pageH;
+            float previewLeft = (float)Math.Clamp(solicitud.Posicion.X, 0, 1) * pageW;
+            float previewTop = (float)Math.Clamp(solicitud.Posicion.Y, 0, 1) * pageH;
             // El eje Y en iText se mide desde abajo; Y en preview es desde arriba.
-            float topVentana = pageH - previewTopPreview;
+            float topVentana = pageH - previewTop;
 
             // Sello: sello etiquetado a la izquierda de la ventana.
-            float sealLeft = Math.Clamp(previewLeftPreview - 75f, 4f, Math.Max(4f, pageW - SealWidthPt - 4f));
+            float sealLeft = Math.Clamp(previewLeft - 75f, 4f, Math.Max(4f, pageW - SealWidthPt - 4f));
             // Sello de 46 pt de alto centrado vertical sobre la ventana.
             float sealBottom = Math.Clamp(topVentana - 23f, 4f, Math.Max(4f, pageH - SealHeightPt - 4f));
             var rect = new Rectangle(sealLeft, sealBottom, SealWidthPt, SealHeightPt);
@@ -173,7 +173,7 @@ public class SignatureService : ISignatureService
                 var paramsIntento = append ? new StampingProperties().UseAppendMode()
                                            : new StampingProperties();
                 var firmadorIntento = new PdfSigner(lectorIntento, fsIntento, paramsIntento);
-                var pdfDocTmp = firmadorIntento.GetDocument();
+                var pdfDocIntento = firmadorIntento.GetDocument();
                 var appearanceIntento = firmadorIntento.GetSignatureAppearance();
                 appearanceIntento.SetReason("Firma electrónica").SetLocation("Ecuador").SetPageRect(rect).SetPageNumber(pagina);
                 // BBox del layer2 'n2' (caja de referencia de la apariencia del campo).
@@ -184,7 +184,7 @@ public class SignatureService : ISignatureService
                 {
                     // QR a la izquierda y texto del firmante a la derecha, en una tabla de ancho fijo.
                     const float QrSide = 38f;
-                    var qrImg = new Image(new BarcodeQRCode(qrData).CreateFormXObject(ColorConstants.BLACK, pdfDocTmp))
+                    var qrImg = new Image(new BarcodeQRCode(qrData).CreateFormXObject(ColorConstants.BLACK, pdfDocIntento))
                         .ScaleAbsolute(QrSide, QrSide);
                     var texto = new Paragraph()
                         .SetMargin(0)
@@ -204,14 +204,14 @@ public class SignatureService : ISignatureService
                     lienzo.Add(root);
                 }
                 // Apariencia visible del campo (layer2).
-                using (var canvasKids = new Canvas(layer2, pdfDocTmp))
-                    DibujarContenido(canvasKids);
+                using (var canvasCampo = new Canvas(layer2, pdfDocIntento))
+                    DibujarContenido(canvasCampo);
                 // En la firma inicial se dibuja además el mismo contenido sobre la página, en el área del
                 // sello; en la incremental la página no se toca, para no alterar las firmas previas.
                 if (!append)
                 {
-                    var pageTarget = pdfDocTmp.GetPage(pagina);
-                    using (var canvasMarca = new Canvas(new PdfCanvas(pageTarget.NewContentStreamAfter(), pageTarget.GetResources(), pdfDocTmp), rect))
+                    var pageTarget = pdfDocIntento.GetPage(pagina);
+                    using (var canvasMarca = new Canvas(new PdfCanvas(pageTarget.NewContentStreamAfter(), pageTarget.GetResources(), pdfDocIntento), rect))
                         DibujarContenido(canvasMarca);
                 }
                 using var detached = new DotNetSignature(firmante);

@@ -101,21 +101,21 @@ public class VerificationService : IVerificationService
         catch { }
 
         var subject = ParseDn(subjectDn);
-        string nombres = subject.GetValueOrDefault("CN", "");
+        string nombreCompleto = subject.GetValueOrDefault("CN", "");
         string cedula = subject.GetValueOrDefault("SERIALNUMBER", subject.GetValueOrDefault("2.5.4.5", ""));
 
         // Si el DN trae GIVENNAME y SURNAME, se usan en lugar del CN.
-        string displayName = subject.GetValueOrDefault("GIVENNAME", subject.GetValueOrDefault("2.5.4.42", ""));
+        string givenName = subject.GetValueOrDefault("GIVENNAME", subject.GetValueOrDefault("2.5.4.42", ""));
         string familyName = subject.GetValueOrDefault("SURNAME", subject.GetValueOrDefault("2.5.4.4", ""));
-        string nombresFirmante = !string.IsNullOrWhiteSpace(displayName) ? displayName : nombres;
+        string nombresFirmante = !string.IsNullOrWhiteSpace(givenName) ? givenName : nombreCompleto;
         string apellidosFirmante = familyName;
 
         // Certificados que solo brindan CN: se separa la última palabra del resto.
         if (string.IsNullOrWhiteSpace(apellidosFirmante)
-            && !string.IsNullOrWhiteSpace(nombres)
-            && string.IsNullOrWhiteSpace(displayName))
+            && !string.IsNullOrWhiteSpace(nombreCompleto)
+            && string.IsNullOrWhiteSpace(givenName))
         {
-            var partes = nombres.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var partes = nombreCompleto.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (partes.Length >= 2)
             {
                 nombresFirmante = partes[^1];
