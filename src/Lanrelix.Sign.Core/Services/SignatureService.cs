@@ -194,8 +194,8 @@ public class SignatureService : ISignatureService
                         .Add(new Text("\nFirmado con ").SetFontSize(4.5f).SetFontColor(navy))
                         .Add(new Text("EasyKey").SetFontSize(4.5f).SetBold().SetFontColor(navy));
 
-                    var root = new Table(UnitValue.CreatePointArray(new float[] { QrSide + 4f, 150f - QrSide - 8f }))
-                        .SetWidth(150f);
+                    var root = new Table(UnitValue.CreatePointArray(new float[] { QrSide + 4f, SealWidthPt - QrSide - 8f }))
+                        .SetWidth(SealWidthPt);
                     var celdaQr = new Cell().Add(qrImg).SetBorder(iText.Layout.Borders.Border.NO_BORDER)
                         .SetPadding(0).SetVerticalAlignment(VerticalAlignment.MIDDLE);
                     var celdaTexto = new Cell().Add(texto).SetBorder(iText.Layout.Borders.Border.NO_BORDER)
